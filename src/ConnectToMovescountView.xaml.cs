@@ -10,8 +10,6 @@ using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 using System.Windows.Threading;
-using Config;
-using mercury;
 using mshtml;
 
 namespace GUI

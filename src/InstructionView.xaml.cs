@@ -3,9 +3,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using Welvivia.Moveslink.Generic;
-using GUI.Components;
-using GUI.Controls;
 using System.Windows.Media.Animation;
 
 namespace GUI

@@ -235,7 +235,7 @@ namespace GUI {
       this.SetActiveView(this._transferView);
       // The window is brought forward only on the first step. Later steps update it in place
       // without taking focus again.
-      if (step == TransferView.SyncStep.Start) {
+      if (step == TransferView.SyncStep.SyncStarted) {
         this.SetWindowVisible();
       }
     }

@@ -8,8 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 
-using Common;
-using MovescountApp;
 
 namespace GUI {
     public partial class RecoveryView : View {

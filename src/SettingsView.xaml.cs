@@ -2,8 +2,6 @@ using System;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using Welvivia.Moveslink.Generic;
-using GUI.Controls;
 
 namespace GUI
 {

@@ -3,8 +3,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Welvivia.Moveslink.Generic;
-using GUI.Controls;
 
 namespace GUI
 {

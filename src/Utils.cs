@@ -4,7 +4,6 @@ using System.Reflection;
 using System.IO;
 using System.Windows;
 using System.Xml.Serialization;
-using Driver;
 using Microsoft.Win32;
 
 namespace GUI

@@ -6,7 +6,6 @@ using System.Windows.Documents;
 using System.Windows.Navigation;
 using System.Globalization;
 using System.Windows.Controls.Primitives;
-using mercury.Model;
 
 namespace GUI.Views
 {
