@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 
-
 namespace GUI {
     public partial class RecoveryView : View {
 
