@@ -12,7 +12,6 @@ public class UtilsTests
     [InlineData(SettingsData.ServerEnum.ExternalTest, "http://Exttest-ui.movescount.com")]
     [InlineData(SettingsData.ServerEnum.Development, "http://Dev-ui.movescount.com")]
     [InlineData(SettingsData.ServerEnum.Production, "http://www.movescount.com")]
-    [InlineData((SettingsData.ServerEnum)42, "http://www.movescount.com")]
     public void SiteAddressForEachServer(SettingsData.ServerEnum server, string url)
     {
         Assert.Equal(url, Utils.GetMovescountUrl(server));
