@@ -1,7 +1,8 @@
 // Stand-in for the sign-in service that ConnectToMovescountView opens. It serves a plain form at
 // /auth and /<xx>/auth on http://localhost (port 80, or the port given as the argument) and
 // answers with the redirect that the app waits for: allowing gives a new random user key and the
-// e-mail address, refusing gives access_denied. Any other path is a 404.
+// e-mail address (an empty one shows the form again), refusing gives access_denied. Any other
+// path is a 404.
 using System;
 using System.IO;
 using System.Linq;
@@ -17,8 +18,8 @@ namespace SignIn
             "<!DOCTYPE html><html><head><title>Sign in</title></head><body>" +
             "<form method=\"post\" action=\"{0}\">" +
             "<p><label>E-mail <input type=\"email\" name=\"email\" required></label></p>" +
-            "<p><button name=\"answer\" value=\"allow\">Allow</button> " +
-            "<button name=\"answer\" value=\"refuse\" formnovalidate>Refuse</button></p>" +
+            "<p><input type=\"submit\" name=\"answer\" value=\"Allow\"> " +
+            "<input type=\"submit\" name=\"answer\" value=\"Refuse\" formnovalidate></p>" +
             "</form></body></html>";
 
         public static void Main(string[] args)
@@ -67,10 +68,18 @@ namespace SignIn
             var fields = body.Split('&').Select(p => p.Split(new[] { '=' }, 2)).Where(p => p.Length == 2)
                 .ToLookup(p => WebUtility.UrlDecode(p[0]), p => WebUtility.UrlDecode(p[1]));
 
+            bool allow = fields["answer"].FirstOrDefault() == "Allow";
+            string email = fields["email"].FirstOrDefault() ?? "";
+            if (allow && email.Length == 0)
+            {
+                Write(response, string.Format(Form, WebUtility.HtmlEncode(request.Url.PathAndQuery)));
+                return;
+            }
+
             response.StatusCode = 302;
-            response.RedirectLocation = fields["answer"].FirstOrDefault() == "allow"
+            response.RedirectLocation = allow
                 ? string.Format("movescount://authorized/?userkey={0}&email={1}",
-                    Guid.NewGuid().ToString("N"), Uri.EscapeDataString(fields["email"].FirstOrDefault() ?? ""))
+                    Guid.NewGuid().ToString("N"), Uri.EscapeDataString(email))
                 : "movescount://authorized/?error=access_denied";
         }
 
