@@ -54,12 +54,6 @@ namespace SignIn
                 return;
             }
 
-            if (request.HttpMethod != "POST")
-            {
-                Write(response, string.Format(Form, WebUtility.HtmlEncode(request.Url.PathAndQuery)));
-                return;
-            }
-
             string body;
             using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
             {
@@ -70,7 +64,7 @@ namespace SignIn
 
             bool allow = fields["answer"].FirstOrDefault() == "Allow";
             string email = fields["email"].FirstOrDefault() ?? "";
-            if (allow && email.Length == 0)
+            if (request.HttpMethod != "POST" || (allow && email.Length == 0))
             {
                 Write(response, string.Format(Form, WebUtility.HtmlEncode(request.Url.PathAndQuery)));
                 return;
