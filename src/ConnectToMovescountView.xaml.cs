@@ -196,6 +196,12 @@ namespace GUI
                 this.webBrowser.Source.ToString() != NOACCESSERRORURI)
             {
                 NameValueCollection queryParams = GetQueryParameters(this.webBrowser.Source.Query);
+                // A redirect with no e-mail, such as another error, returns to the email view.
+                if (queryParams.Get(EMAIL) == null)
+                {
+                    HideWebBrowserAndDisableLoadTimer();
+                    return;
+                }
                 ((App)Application.Current).UserKey = queryParams.Get(USERKEY);
                 ((App)Application.Current).UserEmail = Uri.UnescapeDataString(queryParams.Get(EMAIL));
                 this.webBrowser.Visibility = Visibility.Collapsed;

@@ -198,8 +198,10 @@ namespace GUI
             string xmlString = String.Format("<?xml version=\"1.0\" encoding=\"utf-8\"?>{0}", pp);
             doc.LoadXml(xmlString);
             XmlWriterSettings writersettings = new XmlWriterSettings { OmitXmlDeclaration = true, Indent = true };
-            XmlWriter writer = XmlWriter.Create(String.Format("{0}Settings.xml", SettingsDataFilePath), writersettings);
-            doc.Save(writer);
+            using (XmlWriter writer = XmlWriter.Create(String.Format("{0}Settings.xml", SettingsDataFilePath), writersettings))
+            {
+                doc.Save(writer);
+            }
         }
         
         #endregion

@@ -366,9 +366,10 @@ namespace GUI {
     }
 
     private void ComboBoxLanguageSelectionChanged(object sender, SelectionChangedEventArgs e) {
-      // The cast expects SelectedValue to be a ComboBoxItem. When there is no selection, for
-      // example after IndexOf gives -1, it is null and reading Name throws.
+      // With no selection, for example after IndexOf gives -1, SelectedValue is null and the
+      // language stays as it is.
       var value = (ComboBoxItem)((ComboBox)sender).SelectedValue;
+      if (value == null) { return; }
       var name = value.Name;
       // The language is applied before the views and labels are refreshed, so they read the new
       // strings.

@@ -338,7 +338,9 @@ namespace GUI
         /// </summary>
         public void WriteToLog(string logText)
         {
-            writeToLog(Marshal.StringToHGlobalAnsi(logText));
+            IntPtr text = Marshal.StringToHGlobalAnsi(logText);
+            writeToLog(text);
+            Marshal.FreeHGlobal(text);
         }
 
         public bool RecoveryCheck()

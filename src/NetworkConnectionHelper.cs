@@ -87,7 +87,11 @@ namespace GUI
                 WebRequest request = WebRequest.Create(authority);
                 RS = new RequestState { Request = request, OperationNotComplete = true };
                 request.BeginGetResponse(RespCallback, RS);
-                allDone.WaitOne();
+                // The asynchronous request ignores its Timeout, so the wait applies it.
+                if (!allDone.WaitOne(request.Timeout))
+                {
+                    request.Abort();
+                }
                 RS.OperationNotComplete = false;
             }
             catch (Exception)
@@ -99,8 +103,8 @@ namespace GUI
                 return false;
             }
 
-            // If the request failed or the body was empty, StatusCode is still its default of 0,
-            // which counts as not good.
+            // If the request failed, StatusCode is still its default of 0, which counts as not
+            // good.
             return IsHttpStatusCodeGood((int)RS.StatusCode);
         }
 
@@ -113,6 +117,7 @@ namespace GUI
             try
             {
                 response = request.EndGetResponse(ar);
+                state.StatusCode = ((HttpWebResponse)response).StatusCode;
             }
             catch (Exception)
             {
@@ -136,7 +141,18 @@ namespace GUI
         {
             RequestState state = (RequestState)asyncResult.AsyncState;
             Stream responseStream = state.ResponseStream;
-            int bytesRead = responseStream.EndRead(asyncResult);
+            int bytesRead;
+            try
+            {
+                bytesRead = responseStream.EndRead(asyncResult);
+            }
+            catch (Exception)
+            {
+                // A dropped connection ends the check with the status that came with the headers.
+                responseStream.Close();
+                allDone.Set();
+                return;
+            }
 
             // Keeps reading in chunks of up to 1024 bytes until end of stream; bytes are decoded
             // as ASCII only to detect a non-empty body.
@@ -149,7 +165,7 @@ namespace GUI
 
             if (state.RequestData.Length > 0)
             {
-                // The status is read only once the body is non-empty, by asking the request for
+                // The status is read again once the body is non-empty, by asking the request for
                 // its response again.
                 state.StatusCode = ((HttpWebResponse)state.Request.GetResponse()).StatusCode;
             }

@@ -39,6 +39,7 @@ namespace GUI {
 
         public void FirmwareUpdateStarted() {
             _showIntro = false;
+            _recoveryFailed = false;
             progressBarUpdateStatus.Value = 0.0;
         }
 
