@@ -44,8 +44,8 @@ namespace GUI
         #region Construction
 
         /// <summary>
-        /// The directory must exist before Settings reads from it. If creating it fails, Shutdown
-        /// only queues the exit and the constructor goes on running.
+        /// The directory must exist before Settings reads from it. If creating it fails, the
+        /// process ends.
         /// </summary>
         public MainApp(bool showInstructions)
         {
@@ -56,12 +56,12 @@ namespace GUI
             catch (Exception)
             {
                 MessageBox.Show(String.Format("Application error: Error while trying to create directory for settings file. The attempted directory was:{0}{0}{1}{0}{0}This program will now close.", Environment.NewLine, SettingsDataFilePath), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                Application.Current.Shutdown();
+                Environment.Exit(0);
             }
 
             Localization.Initialize();
 
-            // Environment.Exit ends the process at once, unlike Shutdown above.
+            // Environment.Exit ends the process at once, as above.
             if (!IsFrameworkInstalled())
             {
                 ShowMissingComponentDialog();
@@ -232,8 +232,7 @@ namespace GUI
         public void SetAutostart(bool value)
         {
             _settings.Data.Autostart = value;
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-
+            using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
             if (rk != null)
             {
                 if (value)

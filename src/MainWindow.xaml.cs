@@ -328,6 +328,7 @@ namespace GUI {
       this.Visibility = Visibility.Visible;
       this.Activate();
       this.Topmost = false;
+      this._deviceChargingTimer.IsEnabled = true;
     }
 
     private void InitializeLanguageCombo() {
@@ -345,13 +346,12 @@ namespace GUI {
     protected override void OnClosing(CancelEventArgs e) {
       base.OnClosing(e);
       // Closing is cancelled so the window is only hidden and can be shown again. The charge timer
-      // is stopped and cleared, so it does not run again for the rest of the session.
+      // is stopped until SetWindowVisible shows the window again.
       e.Cancel = true;
       this.Hide();
       this.SetActiveView(null);
       if (this._deviceChargingTimer != null) {
         this._deviceChargingTimer.Stop();
-        this._deviceChargingTimer = null;
       }
     }
 

@@ -224,10 +224,11 @@ namespace GUI
 
         public void Serialize()
         {
-            FileStream stream = new FileStream(_filename, FileMode.Create, FileAccess.Write);
-            DataContractSerializer dcs = new DataContractSerializer(typeof(SettingsData));
-            dcs.WriteObject(stream, Data);
-            stream.Close();
+            using (FileStream stream = new FileStream(_filename, FileMode.Create, FileAccess.Write))
+            {
+                DataContractSerializer dcs = new DataContractSerializer(typeof(SettingsData));
+                dcs.WriteObject(stream, Data);
+            }
         }
 
         public void Deserialize()

@@ -115,8 +115,8 @@ namespace GUI
         public void ShowDeviceDisconnected()
         {
             // Marks the step that is in progress as failed. The loop covers LoadFromDevice through
-            // SyncMoves, because UpdateSgee is excluded by the < LastStep bound.
-            for (int i = (int)SyncStep.LoadFromDevice; i < (int)LastStep; i++)
+            // UpdateSgee.
+            for (int i = (int)SyncStep.LoadFromDevice; i <= (int)LastStep; i++)
             {
                 if (IsInProgress((SyncStep)i))
                     _stepResults[i] = StepResult.Failed;

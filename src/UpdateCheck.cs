@@ -104,13 +104,18 @@ namespace GUI
         /// <param name="e"></param>
         protected void UpdateCompletedHandler(object sender, AsyncCompletedEventArgs e)
         {
-            // A failed update leaves the app running and only logs nothing. The next timer check
-            // can offer it again.
+            // A failed update leaves the app running, is logged and takes down the progress. The
+            // next timer check can offer it again.
             if (e.Error == null)
             {
                 // Restart launches a new instance, and Shutdown then closes this WPF application.
                 System.Windows.Forms.Application.Restart();
                 System.Windows.Application.Current.Shutdown();
+            }
+            else
+            {
+                _mainApp.WriteToLog(string.Format("{0}: {1}", e.Error.GetType(), e.Error.Message));
+                _mainApp.ShowUpdateProgress(-1);
             }
         }
 

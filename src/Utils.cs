@@ -135,13 +135,13 @@ namespace GUI
         {
             // Opened read-only; each child key is reopened writable below, which is the only place
             // a value is written.
-            RegistryKey parent = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
+            using (RegistryKey parent = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall"))
             if (parent != null)
             {
                 string[] keyNames = parent.GetSubKeyNames();
                 foreach (string keyName in keyNames)
                 {
-                    RegistryKey key = parent.OpenSubKey(keyName, true);
+                    using (RegistryKey key = parent.OpenSubKey(keyName, true))
                     if (key != null)
                     {
                         var displayNameKeyValue = key.GetValue("DisplayName");
