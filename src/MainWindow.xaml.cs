@@ -350,9 +350,7 @@ namespace GUI {
       e.Cancel = true;
       this.Hide();
       this.SetActiveView(null);
-      if (this._deviceChargingTimer != null) {
-        this._deviceChargingTimer.Stop();
-      }
+      this._deviceChargingTimer.Stop();
     }
 
     private void MainWindowMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {

@@ -155,19 +155,12 @@ namespace GUI
             }
 
             // Keeps reading in chunks of up to 1024 bytes until end of stream; bytes are decoded
-            // as ASCII only to detect a non-empty body.
+            // as ASCII into RequestData. The status was taken with the headers in RespCallback.
             if (bytesRead > 0)
             {
                 state.RequestData.Append(Encoding.ASCII.GetString(state.BufferRead, 0, bytesRead));
                 responseStream.BeginRead(state.BufferRead, 0, BUFFER_SIZE, ReadCallBack, state);
                 return;
-            }
-
-            if (state.RequestData.Length > 0)
-            {
-                // The status is read again once the body is non-empty, by asking the request for
-                // its response again.
-                state.StatusCode = ((HttpWebResponse)state.Request.GetResponse()).StatusCode;
             }
 
             responseStream.Close();
