@@ -63,10 +63,6 @@ namespace GUI
         #endregion
 
         #region Handlers for callbacks from BLL
-        /// <summary>
-        /// Receives the value MoveslinkBll reads from the pointer named deviceName in
-        /// UserRequestedHandler.
-        /// </summary>
         void HandleUserRequested(string deviceId);
         void HandleDeviceConnectingSoon(string deviceName);
         void HandleDeviceConnected(string deviceName, string deviceId, string fwVersion);

@@ -734,10 +734,7 @@ namespace GUI
                                                 return;
                                             }
 
-                                            // The name reads inverted: this flag is true only when
-                                            // errorCode is 0, and the code below treats false as
-                                            // the error case.
-                                            bool syncErrorOccured = errorCode == 0;
+                                            bool stepSucceeded = errorCode == 0;
 
                                             if (Enum.IsDefined(typeof(TransferView.SyncStep), step))
                                             {
@@ -751,18 +748,18 @@ namespace GUI
                                                 // code or when the final step is reached, so the
                                                 // user can act again as soon as the transfer ends or
                                                 // stops.
-                                                bool b = !syncErrorOccured || syncStep == TransferView.LastStep;
-                                                _mainMenu.UpdateSyncMenuItem( b );
-                                                _mainMenu.UpdateFwUpdateMenuItem( b );
+                                                bool transferEnded = !stepSucceeded || syncStep == TransferView.LastStep;
+                                                _mainMenu.UpdateSyncMenuItem(transferEnded);
+                                                _mainMenu.UpdateFwUpdateMenuItem(transferEnded);
 
-                                                if (!syncErrorOccured || syncStep == TransferView.LastStep)
+                                                if (transferEnded)
                                                 {
                                                     _mainMenu.StopIconAnimation();
                                                     _moveslinkBll.RecoveryCheck();
                                                 }
 
                                                 // if error, mark sync as failed
-                                                if (!syncErrorOccured && syncStep < TransferView.LastStep)
+                                                if (!stepSucceeded && syncStep < TransferView.LastStep)
                                                 {
                                                     _currentSync.SyncFailed = true;
                                                 }
@@ -789,7 +786,7 @@ namespace GUI
                                                 }
                                                 else
                                                 {
-                                                    _mainWindow.ShowTransferStep(syncStep, syncErrorOccured);
+                                                    _mainWindow.ShowTransferStep(syncStep, stepSucceeded);
                                                 }
                                             }
                                         };

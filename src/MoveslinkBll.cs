@@ -109,7 +109,7 @@ namespace GUI
         internal static extern void checkServerStatus();
 
         [DllImport("BLLWrapper", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern void writeToLog (IntPtr emailAddress);
+        internal static extern void writeToLog (IntPtr logText);
 
         [DllImport("BLLWrapper", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool recoveryCheck();
@@ -200,9 +200,9 @@ namespace GUI
         /// The native pointer is read as an ANSI string. A zero pointer yields null, which is then
         /// forwarded unchanged.
         /// </summary>
-        public void UserRequestedHandler(IntPtr deviceName)
+        public void UserRequestedHandler(IntPtr deviceId)
         {
-            _mainApp.HandleUserRequested(Marshal.PtrToStringAnsi(deviceName));
+            _mainApp.HandleUserRequested(Marshal.PtrToStringAnsi(deviceId));
         }
 
         public void SettingsChangedInServerHandler()
@@ -332,10 +332,6 @@ namespace GUI
             checkServerStatus();
         }
 
-        /// <summary>
-        /// The log text is sent through the native parameter named emailAddress. Only the position
-        /// counts for marshalling.
-        /// </summary>
         public void WriteToLog(string logText)
         {
             IntPtr text = Marshal.StringToHGlobalAnsi(logText);

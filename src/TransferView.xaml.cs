@@ -153,15 +153,14 @@ namespace GUI
             SetStatusText(SyncStep.UpdateSgee, textBlock4Result);
 
             // Find first failed step
-            bool syncFailed = true;
-            // Reports only the first failed step, and UpdateSgee is not examined. syncFailed stays
-            // true only when no earlier step failed.
+            bool noStepFailed = true;
+            // Reports only the first failed step, and UpdateSgee is not examined.
             for (int i = (int)SyncStep.LoadFromDevice; i < (int)LastStep; i++)
             {
                 if (_stepResults[i] == StepResult.Failed)
                 {
                     ShowErrorMessage((SyncStep)i);
-                    syncFailed = false;
+                    noStepFailed = false;
                     break;
                 }
             }
@@ -180,7 +179,7 @@ namespace GUI
                 textBlock1.Foreground = textBlock2.Foreground = textBlock3.Foreground = new SolidColorBrush(Colors.Black);
             }
 
-            if (syncFailed)
+            if (noStepFailed)
             {
                 // Until the last step is reached, the user is told not to remove the device.
                 if (_currentStep < LastStep)
