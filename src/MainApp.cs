@@ -653,12 +653,16 @@ namespace GUI
                                             _mainMenu.UpdateSyncMenuItem(true);
                                             _mainMenu.UpdateFwUpdateMenuItem(true);
 
-                                            bool isErrorCode = errorCode == 3 || errorCode == 4 || errorCode == 5 || errorCode == 6 || errorCode == 1;
+                                            bool isErrorCode = errorCode == (int)FirmwareUpdateResultCodes.FailedToBackupSettings ||
+                                                               errorCode == (int)FirmwareUpdateResultCodes.FailedToDownloadFromMovescount ||
+                                                               errorCode == (int)FirmwareUpdateResultCodes.FailedToSetProgramMode ||
+                                                               errorCode == (int)FirmwareUpdateResultCodes.FailedToProgramDevice ||
+                                                               errorCode == (int)FirmwareUpdateResultCodes.NoDeviceConnected;
 
-                                            if (errorCode == 7)
+                                            if (errorCode == (int)FirmwareUpdateResultCodes.FailedToRestoreSettings)
                                                 _currentSync.SyncFailed = true;
 
-                                            if (errorCode == 0)
+                                            if (errorCode == (int)FirmwareUpdateResultCodes.Ok)
                                             {
                                                 String balloon = String.Format("{0}\n{1}", _currentSync.DeviceName, Localization.GetString("BALLOON_UPDATING_DEVICE_COMPLETED"));
                                                 _mainMenu.ShowBalloon(balloon);
@@ -710,7 +714,7 @@ namespace GUI
                                             if (_currentSync == null || _firmwareUpdateOngoing) return;
 
                                             // instructions view
-                                            if (errorCode == 5)
+                                            if (errorCode == (int)SyncResultCodes.ServiceNotAvailable)
                                             {
                                                 _currentSync.SyncFailed = true;
 
@@ -723,7 +727,7 @@ namespace GUI
                                             }
 
                                             // connect to movescount view
-                                            if (errorCode == 1)
+                                            if (errorCode == (int)SyncResultCodes.NotAuthorized)
                                             {
                                                 _currentSync.SyncFailed = true;
 
@@ -734,7 +738,7 @@ namespace GUI
                                                 return;
                                             }
 
-                                            bool stepSucceeded = errorCode == 0;
+                                            bool stepSucceeded = errorCode == (int)SyncResultCodes.Ok;
 
                                             if (Enum.IsDefined(typeof(TransferView.SyncStep), step))
                                             {
@@ -829,15 +833,15 @@ namespace GUI
         /// </summary>
         public void HandleRecoveryStep(string serial, int step)
         {
-            if (step == 1)
+            if (step == (int)RecoverySteps.Reset)
                 _moveslinkBll.RecoveryCheck();
 
-            if (step == 2 || step == 3)
+            if (step == (int)RecoverySteps.Forced || step == (int)RecoverySteps.ForcedNoRestore)
             {
                 Action showFwRecoveryIntro = () => _mainWindow.ShowFirmwareRecoveryIntro();
                 _mainWindow.Dispatcher.Invoke(showFwRecoveryIntro);
             }
-            if (step == 4)
+            if (step == (int)RecoverySteps.ConctactCenter)
             {
                 Action showFwRecoveryContactCenter = () => _mainWindow.ShowFirmwareRecoveryContactCenter();
                 _mainWindow.Dispatcher.Invoke(showFwRecoveryContactCenter);
