@@ -46,7 +46,7 @@ namespace GUI
         /// <param name="resource">Certificate binary data.</param>
         /// <returns>True, if operation succeeded. False otherwise. Note that "true" will be returned also, if 
         /// certificate already exists in TP store.</returns>
-        public static bool AddcertificateToTP(byte[] resource)
+        public static bool AddCertificateToTP(byte[] resource)
         {
             bool operationSucceeded = false;
 
@@ -83,7 +83,7 @@ namespace GUI
         /// <summary>
         /// Checks, if TP store contains Welvivia Oy certificate.
         /// </summary>
-        /// <returns>True, if TP store cotains certificate made for Welvivia Oy. False otherwise</returns>
+        /// <returns>True, if TP store contains certificate made for Welvivia Oy. False otherwise</returns>
         public static bool CheckIfWelviviaCertificateIsInTPCertificateStore()
         {
             X509Store store = new X509Store(StoreName.TrustedPublisher, StoreLocation.CurrentUser);

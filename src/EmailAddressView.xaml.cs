@@ -13,14 +13,14 @@ namespace GUI
         /// Checks server reachability off the UI thread; its result is read back through
         /// CallbackMethod.
         /// </summary>
-        private NetworkConnectionHelper nch = new NetworkConnectionHelper();
+        private NetworkConnectionHelper networkConnectionHelper = new NetworkConnectionHelper();
         private DispatcherTimer redrawUITimer = new DispatcherTimer();
         private bool InternetConnectionExists;
         /// <summary>
         /// Stays false until a check started by the connect button finishes; until then Update
         /// shows the generic help text.
         /// </summary>
-        private bool nchCheckCompleted;
+        private bool serverCheckCompleted;
 
         private IMainApp _mainApp;
 
@@ -97,7 +97,7 @@ namespace GUI
             bool result = caller.EndInvoke(ar);
 
             InternetConnectionExists = result;
-            nchCheckCompleted = true;
+            serverCheckCompleted = true;
 
             // enable the redraw UI timer
             this.redrawUITimer.Tick += new System.EventHandler(this.redrawUITimer_Tick);
@@ -122,7 +122,7 @@ namespace GUI
 
             // Only a finished check that reported no connection replaces the help text with the
             // no-connection tooltip.
-            if (nchCheckCompleted)
+            if (serverCheckCompleted)
             {
                 if (InternetConnectionExists)
                 {
@@ -247,9 +247,9 @@ namespace GUI
 
             // Reset before starting a new check so Update falls back to the generic text until
             // this check reports.
-            nchCheckCompleted = false;
+            serverCheckCompleted = false;
 
-            NetworkConnectionHelper.AsyncMethodCaller caller = new NetworkConnectionHelper.AsyncMethodCaller(nch.CheckIfServerRespondsOK);
+            NetworkConnectionHelper.AsyncMethodCaller caller = new NetworkConnectionHelper.AsyncMethodCaller(networkConnectionHelper.CheckIfServerRespondsOK);
             string url = Utils.GetMovescountUrl(_mainApp.MoveslinkSettings.Data.Server.Value);
             caller.BeginInvoke(string.Format("https://{0}/auth", new Uri(url).DnsSafeHost), new AsyncCallback(CallbackMethod), "");
 

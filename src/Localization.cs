@@ -51,15 +51,15 @@ namespace GUI
 
                             // These attributes share the dictionary with the texts, so a text
                             // element named ascii_name or mc_name is overwritten by them.
-                            var ascii_name = language.Attributes["ascii_name"];
-                            if (ascii_name != null)
+                            var asciiName = language.Attributes["ascii_name"];
+                            if (asciiName != null)
                             {
-                                localizations["ascii_name"] = ascii_name.Value;
+                                localizations["ascii_name"] = asciiName.Value;
                             }
-                            var mc_name = language.Attributes["mc_name"];
-                            if (mc_name != null)
+                            var mcName = language.Attributes["mc_name"];
+                            if (mcName != null)
                             {
-                                localizations["mc_name"] = mc_name.Value;
+                                localizations["mc_name"] = mcName.Value;
                             }
 
                             // A repeated language name replaces the earlier entry rather than

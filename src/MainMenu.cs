@@ -27,7 +27,7 @@ namespace GUI {
 
     private NotifyIcon _notifyIcon;
     private IMainApp _mainApp;
-    private ToolStripMenuItem _syncronizeItem;
+    private ToolStripMenuItem _synchronizeItem;
     private ToolStripMenuItem _forceFwUpdateItem;
     private DispatcherTimer _iconAnimationTimer;
     private int _iconIndex;
@@ -70,14 +70,14 @@ namespace GUI {
       menuItems.Items.Add(openInstructionsMenuItem);
       menuItems.Items.Add(new ToolStripSeparator());
 
-      this._syncronizeItem = new ToolStripMenuItem(
+      this._synchronizeItem = new ToolStripMenuItem(
         Localization.GetString("MAIN_MENU_OPTION_SYNCHRONIZE"),
         null,
         new System.EventHandler(this.Synchronize));
       // Sync and forced firmware update start disabled and stay so until UpdateSyncMenuItem or
       // UpdateFwUpdateMenuItem enables them.
-      this._syncronizeItem.Enabled = false;
-      menuItems.Items.Add(this._syncronizeItem);
+      this._synchronizeItem.Enabled = false;
+      menuItems.Items.Add(this._synchronizeItem);
 
       this._forceFwUpdateItem = new ToolStripMenuItem(
         Localization.GetString("MAIN_MENU_FORCE_FW_UPDATE"),
@@ -100,7 +100,7 @@ namespace GUI {
     }
 
     public void UpdateSyncMenuItem(bool enable) {
-      this._syncronizeItem.Enabled = enable;
+      this._synchronizeItem.Enabled = enable;
     }
 
     public void UpdateFwUpdateMenuItem(bool enable) {

@@ -36,7 +36,7 @@ namespace GUI
         [DllImport("wininet", EntryPoint = "InternetGetConnectedState", CharSet = CharSet.Auto)]
         private static extern bool InternetGetConnectedState(ref ConnectionStatusEnum flags, int dw);
 
-        public static RequestState RS { get; private set; }
+        public static RequestState State { get; private set; }
 
         private static bool IsNetworkConnected()
         {
@@ -85,27 +85,27 @@ namespace GUI
                 Uri serverUri = new Uri(server);
                 string authority = serverUri.GetLeftPart(UriPartial.Authority);
                 WebRequest request = WebRequest.Create(authority);
-                RS = new RequestState { Request = request, OperationNotComplete = true };
-                request.BeginGetResponse(RespCallback, RS);
+                State = new RequestState { Request = request, OperationNotComplete = true };
+                request.BeginGetResponse(RespCallback, State);
                 // The asynchronous request ignores its Timeout, so the wait applies it.
                 if (!allDone.WaitOne(request.Timeout))
                 {
                     request.Abort();
                 }
-                RS.OperationNotComplete = false;
+                State.OperationNotComplete = false;
             }
             catch (Exception)
             {
-                if (RS != null)
+                if (State != null)
                 {
-                    RS.OperationNotComplete = false;
+                    State.OperationNotComplete = false;
                 }
                 return false;
             }
 
             // If the request failed, StatusCode is still its default of 0, which counts as not
             // good.
-            return IsHttpStatusCodeGood((int)RS.StatusCode);
+            return IsHttpStatusCodeGood((int)State.StatusCode);
         }
 
         private static void RespCallback(IAsyncResult ar)

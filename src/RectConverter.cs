@@ -14,9 +14,9 @@ namespace GUI
         {
             // Both values must be boxed doubles or the cast throws; a width below 1 makes the
             // width negative and Rect throws.
-            double r = (double) values[0] - 1;
-            double b = (double) values[1];
-            var rect = new Rect(0,0,r,b);
+            double width = (double) values[0] - 1;
+            double height = (double) values[1];
+            var rect = new Rect(0, 0, width, height);
             return rect;
         }
 

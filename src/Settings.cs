@@ -241,13 +241,13 @@ namespace GUI
             try
             {
                 using (var reader = new FileStream(_filename, FileMode.Open))
-                using (var dicrtionaryReader = XmlDictionaryReader.CreateTextReader(reader, new XmlDictionaryReaderQuotas()))
+                using (var dictionaryReader = XmlDictionaryReader.CreateTextReader(reader, new XmlDictionaryReaderQuotas()))
                 {
                     DataContractSerializer dataContractSerializer = new DataContractSerializer(typeof(SettingsData));
                     // The serializer skips constructors, so bools missing from the file read as
                     // false, not the constructor defaults. Passing true requires the root element
                     // to be SettingsData.
-                    Data = (SettingsData)dataContractSerializer.ReadObject(dicrtionaryReader, true);
+                    Data = (SettingsData)dataContractSerializer.ReadObject(dictionaryReader, true);
                 }
             }
             catch(Exception)

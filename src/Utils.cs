@@ -37,8 +37,8 @@ namespace GUI
         /// </summary>
         public static string GetShortcutPath()
         {
-            var shortcutPathPart1 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Welvivia");
-            var shortcutPath = Path.Combine(shortcutPathPart1, String.Format("{0}.appref-ms", GetAssemblyTitle()));
+            var welviviaFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Welvivia");
+            var shortcutPath = Path.Combine(welviviaFolder, String.Format("{0}.appref-ms", GetAssemblyTitle()));
 
             return shortcutPath;
         }
