@@ -167,7 +167,7 @@ namespace GUI
             RestoreWindowDimension();
 
             _emailAddressView.Show(_mainApp.UpdateChk.UpdateAvailable,
-                !(_mainApp.GetPendingMoveCount() == 0));
+                _mainApp.GetPendingMoveCount() != 0);
         }
 
         private void webBrowser_OnLoadCompleted(object sender, NavigationEventArgs e)
@@ -234,8 +234,7 @@ namespace GUI
                 {
                     string key = parts[0].Trim(new[] { '?', ' ' });
                     string val = parts[1].Trim();
-
-                        queryParameters.Add(key, val);
+                    queryParameters.Add(key, val);
                 }
             }
             return queryParameters;

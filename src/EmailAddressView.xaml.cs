@@ -94,9 +94,7 @@ namespace GUI
             NetworkConnectionHelper.AsyncMethodCaller caller = (NetworkConnectionHelper.AsyncMethodCaller)asyncResult.AsyncDelegate;
             // EndInvoke must be called once per BeginInvoke; it also rethrows any exception from
             // CheckIfServerRespondsOK.
-            bool result = caller.EndInvoke(ar);
-
-            InternetConnectionExists = result;
+            InternetConnectionExists = caller.EndInvoke(ar);
             serverCheckCompleted = true;
 
             // enable the redraw UI timer
@@ -214,7 +212,7 @@ namespace GUI
                 AddHyperlinkToTextBlock(textBlockFirmwareUpdated, releaseNotesUrl, Localization.GetString("FWUPDATE_WHATS_NEW"), null);
             }
 
-            blockFirmwareUpdated.Visibility = _firmwareUpdated ? Visibility.Visible : Visibility.Collapsed; ;
+            blockFirmwareUpdated.Visibility = _firmwareUpdated ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void ButtonUpdateClick(object sender, RoutedEventArgs e)

@@ -21,7 +21,6 @@ namespace GUI
         private Settings _settings;
         private UpdateCheck _updateCheck;
 
-        private bool _recoveryMode;
         private string _lastDevice;
         private bool _disableChargingIndicator;
         private bool _firmwareUpdateOngoing;
@@ -192,10 +191,9 @@ namespace GUI
             // A null resolver stops external DTD or entity references in the file from being
             // fetched.
             doc.XmlResolver = null;
-            var pp = File.ReadAllText(String.Format("{0}Settings.xml", SettingsDataFilePath));
             // A declaration is prefixed before parsing. This assumes the serialized file has none
             // of its own, or LoadXml would see two.
-            string xmlString = String.Format("<?xml version=\"1.0\" encoding=\"utf-8\"?>{0}", pp);
+            string xmlString = String.Format("<?xml version=\"1.0\" encoding=\"utf-8\"?>{0}", File.ReadAllText(String.Format("{0}Settings.xml", SettingsDataFilePath)));
             doc.LoadXml(xmlString);
             XmlWriterSettings writersettings = new XmlWriterSettings { OmitXmlDeclaration = true, Indent = true };
             using (XmlWriter writer = XmlWriter.Create(String.Format("{0}Settings.xml", SettingsDataFilePath), writersettings))
@@ -431,7 +429,7 @@ namespace GUI
 
             string balloon = String.Format(Localization.GetString("BALLOON_DEVICE_FOUND"), _currentSync.DeviceName);
             balloon += "\n";
-            balloon += String.Format(Localization.GetString("BALLOON_UPDATING_DEVICE"));
+            balloon += Localization.GetString("BALLOON_UPDATING_DEVICE");
             // The version suffix is added only when the connect reported one, which is always
             // empty on the forced-update path.
             if (!String.IsNullOrEmpty(_currentSync.FirmwareVersion))

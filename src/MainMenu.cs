@@ -62,11 +62,10 @@ namespace GUI {
         new System.EventHandler(this.OpenInstructions));
       // A new Font built from the item's own family and size, so only the weight changes and the
       // entry stands out as the default action.
-      var boldFontForName = new Drawing.Font(
+      openInstructionsMenuItem.Font = new Drawing.Font(
         openInstructionsMenuItem.Font.FontFamily,
         openInstructionsMenuItem.Font.Size,
         Drawing.FontStyle.Bold);
-      openInstructionsMenuItem.Font = boldFontForName;
       menuItems.Items.Add(openInstructionsMenuItem);
       menuItems.Items.Add(new ToolStripSeparator());
 

@@ -16,8 +16,7 @@ namespace GUI
             // width negative and Rect throws.
             double width = (double) values[0] - 1;
             double height = (double) values[1];
-            var rect = new Rect(0, 0, width, height);
-            return rect;
+            return new Rect(0, 0, width, height);
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)

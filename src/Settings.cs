@@ -266,7 +266,7 @@ namespace GUI
             if(!Data.Server.HasValue) Data.Server = SettingsData.ServerEnum.Production;
             if(Data.SyncTime == null) Data.SyncTime = true;
             if(Data.ShowInstructions == null) Data.ShowInstructions = true;
-            if(Data.Users == null) Data.Users = new GUI.User[0];
+            if(Data.Users == null) Data.Users = new User[0];
         }
 
         private string _filename;

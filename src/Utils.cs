@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Reflection;
 using System.IO;
 using System.Windows;
 using System.Xml.Serialization;
@@ -38,9 +37,7 @@ namespace GUI
         public static string GetShortcutPath()
         {
             var welviviaFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Welvivia");
-            var shortcutPath = Path.Combine(welviviaFolder, String.Format("{0}.appref-ms", GetAssemblyTitle()));
-
-            return shortcutPath;
+            return Path.Combine(welviviaFolder, String.Format("{0}.appref-ms", GetAssemblyTitle()));
         }
 
         /// <summary>
@@ -125,8 +122,7 @@ namespace GUI
         /// </summary>
         public static string GetScoreboardUrl(SettingsData.ServerEnum server)
         {
-            string baseUrl = GetMovescountUrl(server);
-            return baseUrl += String.Format("/go?u=scoreboard&c={0}", Localization.CurrentLanguageMovescountName);
+            return GetMovescountUrl(server) + String.Format("/go?u=scoreboard&c={0}", Localization.CurrentLanguageMovescountName);
         }
 
         // Registry fix to make sure that app's icon is in Control Panel's
@@ -155,7 +151,6 @@ namespace GUI
                     }
                 }
             }
-            return;
         }
     }
 }

@@ -16,7 +16,7 @@ namespace GUI
         /// <summary>
         /// Minimum view height
         /// </summary>
-        public static double MinimumViewHeight { get { return (250); } }
+        public static double MinimumViewHeight { get { return 250; } }
 
         protected ProgressBar _chargingIndicator;
 
@@ -107,7 +107,7 @@ namespace GUI
         protected void HyperlinkRequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // Handled stops WPF from also attempting the navigation itself.
-            Process.Start(new ProcessStartInfo(((Hyperlink)(sender)).NavigateUri.ToString()));
+            Process.Start(new ProcessStartInfo(((Hyperlink)sender).NavigateUri.ToString()));
             e.Handled = true;
         }
     }

@@ -13,9 +13,7 @@ namespace GUI
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            double total = (double)value;
-
-            return total - 45;
+            return (double)value - 45;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
