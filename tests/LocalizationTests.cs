@@ -24,7 +24,7 @@ public class LocalizationTests
         Assert.True(keys.Count > 80);
         foreach (XmlElement language in languages)
         {
-            Assert.Empty(keys.Where(k => language[k] == null));
+            Assert.DoesNotContain(keys, k => language[k] == null);
         }
     }
 }
